@@ -31,6 +31,8 @@ namespace LanlaLor
                 GetBillingData();
                 step = "LoadBillingData";
                 LoadBillingData();
+                step = "GetEOPFiles";
+                GetEOPFiles();
                 step = "SendInsuranceCompanyData";
                 SendInsuranceCompanyData();
             }

@@ -110,11 +110,6 @@ namespace LanlaLor
                 sb.AppendLine(");");
             }
             sb.AppendLine("commit work");
-            using (StreamWriter writer = new StreamWriter(@"C:\temp\advantageshit\stringbuilder.txt", true))
-            {
-                writer.Write(sb.ToString());
-                writer.WriteLine("Test");
-            }
             ExecuteSql(new AdsCommand(sb.ToString()));
         }
 
