@@ -56,19 +56,22 @@ namespace LanlaLor
 
         private static void SetAuthCookie()
         {
-            string postData = string.Format("username={0}&password={1}", billingUsername, billingPassword);
+            string postData = string.Format("username={0}&password={1}", WebUtility.UrlEncode(billingUsername), WebUtility.UrlEncode(billingPassword));
             HttpWebRequest req = (HttpWebRequest)WebRequest.Create(loginUrl);
             req.Method = "POST";
             req.ContentType = "application/x-www-form-urlencoded";
             req.CookieContainer = new CookieContainer();
             byte[] postByte = Encoding.UTF8.GetBytes(postData);
             req.ContentLength = postByte.Length;
-            Stream stream = req.GetRequestStream();
-            stream.Write(postByte, 0, postByte.Length);
-            stream.Close();
+            using (Stream stream = req.GetRequestStream())
+            {
+                stream.Write(postByte, 0, postByte.Length);
+            }
 
-            HttpWebResponse resp = (HttpWebResponse)req.GetResponse();
-            authCookie = resp.Cookies["kk"];
+            using (HttpWebResponse resp = (HttpWebResponse)req.GetResponse())
+            {
+                authCookie = resp.Cookies["kk"];
+            }
         }
 
         private static void GetBillingData()

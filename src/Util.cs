@@ -4,6 +4,7 @@ using System.Linq;
 using System.Text;
 using System.Net;
 using System.Data;
+using System.Globalization;
 using System.IO.Compression;
 using Newtonsoft.Json;
 using System.IO;
@@ -19,7 +20,7 @@ namespace LanlaLor
 
         public static string GetConfigSetting(string key)
         {
-            string configXml = new StreamReader("config.xml").ReadToEnd();
+            string configXml = File.ReadAllText("config.xml");
             string startKey = "<" + key + ">";
             string endKey = "</" + key + ">";
             int startIdx = configXml.IndexOf(startKey);
@@ -43,11 +44,14 @@ namespace LanlaLor
             req.ContentType = "application/json";
             req.CookieContainer = new CookieContainer();
             req.CookieContainer.Add(authCookie);
-            HttpWebResponse resp = (HttpWebResponse)req.GetResponse();
-            GZipStream respStream = new GZipStream(resp.GetResponseStream(), CompressionMode.Decompress);
-            string respText = new StreamReader(respStream).ReadToEnd();
-            DataTable respData = (DataTable)JsonConvert.DeserializeObject(respText, typeof(DataTable));
-            return respData;
+            using (HttpWebResponse resp = (HttpWebResponse)req.GetResponse())
+            using (GZipStream respStream = new GZipStream(resp.GetResponseStream(), CompressionMode.Decompress))
+            using (StreamReader reader = new StreamReader(respStream))
+            {
+                string respText = reader.ReadToEnd();
+                DataTable respData = (DataTable)JsonConvert.DeserializeObject(respText, typeof(DataTable));
+                return respData;
+            }
         }
 
         public static void SetTornetroPortalData(string route, Cookie authCookie, DataTable data)
@@ -68,6 +72,7 @@ namespace LanlaLor
                 stream.Write(dataByte, 0, dataByte.Length);
             }
             HttpWebResponse resp = (HttpWebResponse)req.GetResponse();
+            resp.Close();
         }
 
         public static int HandleError(Exception ex)
@@ -103,7 +108,7 @@ namespace LanlaLor
                     }
                     else
                     {
-                        sb.AppendFormat("{0}, ", o.ToString());
+                        sb.AppendFormat(CultureInfo.InvariantCulture, "{0}, ", o);
                     }
                 }
                 sb.Remove(sb.Length - 2, 2);
