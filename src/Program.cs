@@ -135,8 +135,8 @@ namespace LanlaLor
                             City, State, [Zip Code] as Zip, Phone from MWINS where PrimaryEDIRcvr = 'GATE'
                             and Inactive = 0 order by Code";
             DataSet dataset = new DataSet();
-            AdsDataAdapter cmd1 = new AdsDataAdapter(query, Util.GetConfigSetting("BillingDatabaseConnectionString"));
-            cmd1.Fill(dataset, "INS");
+            AdsDataAdapter adapter = new AdsDataAdapter(query, Util.GetConfigSetting("BillingDatabaseConnectionString"));
+            adapter.Fill(dataset, "INS");
             DataTable dt = dataset.Tables[0];
             Util.SetTornetroPortalData("UpdateInsuranceCompany", authCookie, dt);
         }

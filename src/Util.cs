@@ -141,14 +141,14 @@ namespace LanlaLor
             }
         }
 
-        public static DataTable GetDataSet(String query1)
+        public static DataTable GetDataTable(String query)
         {
             AdsConnection conn = new AdsConnection(billingDatabaseConnectionString);
             try
             {
                 DataSet dataset = new DataSet();
-                AdsDataAdapter cmd1 = new AdsDataAdapter(query1, conn);
-                cmd1.Fill(dataset, "INS");
+                AdsDataAdapter adapter = new AdsDataAdapter(query, conn);
+                adapter.Fill(dataset, "INS");
                 DataTable dt = dataset.Tables[0];
                 return dt;
             }
