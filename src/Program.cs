@@ -137,8 +137,7 @@ namespace LanlaLor
             DataSet dataset = new DataSet();
             AdsDataAdapter adapter = new AdsDataAdapter(query, Util.GetConfigSetting("BillingDatabaseConnectionString"));
             adapter.Fill(dataset, "INS");
-            DataTable dt = dataset.Tables[0];
-            Util.SetTornetroPortalData("UpdateInsuranceCompany", authCookie, dt);
+            Util.SetTornetroPortalData("UpdateInsuranceCompany", authCookie, dataset.Tables[0]);
         }
     }
 }

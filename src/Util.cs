@@ -37,9 +37,7 @@ namespace LanlaLor
         public static DataTable GetTornetroPortalData(string route, Cookie authCookie)
         {
             string url = Path.Combine(queryUrl, route);
-            HttpWebRequest req;
-
-            req = (HttpWebRequest)WebRequest.Create(url);
+            HttpWebRequest req = (HttpWebRequest)WebRequest.Create(url);
             req.Method = "POST";
             req.ContentType = "application/json";
             req.CookieContainer = new CookieContainer();
@@ -49,23 +47,20 @@ namespace LanlaLor
             using (StreamReader reader = new StreamReader(respStream))
             {
                 string respText = reader.ReadToEnd();
-                DataTable respData = (DataTable)JsonConvert.DeserializeObject(respText, typeof(DataTable));
-                return respData;
+                return JsonConvert.DeserializeObject<DataTable>(respText);
             }
         }
 
         public static void SetTornetroPortalData(string route, Cookie authCookie, DataTable data)
         {
             string url = Path.Combine(queryUrl, route);
-            HttpWebRequest req;
-
-            req = (HttpWebRequest)WebRequest.Create(url);
+            HttpWebRequest req = (HttpWebRequest)WebRequest.Create(url);
             req.Method = "POST";
             req.ContentType = "application/json";
             req.CookieContainer = new CookieContainer();
             req.CookieContainer.Add(authCookie);
             string dataString = JsonConvert.SerializeObject(data);
-            byte[] dataByte = System.Text.Encoding.UTF8.GetBytes(dataString);
+            byte[] dataByte = Encoding.UTF8.GetBytes(dataString);
             req.ContentLength = dataByte.Length;
             using (Stream stream = req.GetRequestStream())
             {
@@ -149,8 +144,7 @@ namespace LanlaLor
                 DataSet dataset = new DataSet();
                 AdsDataAdapter adapter = new AdsDataAdapter(query, conn);
                 adapter.Fill(dataset, "INS");
-                DataTable dt = dataset.Tables[0];
-                return dt;
+                return dataset.Tables[0];
             }
             finally
             {
